@@ -231,8 +231,8 @@ namespace CustomTexBlocks
                 {
                     // Tries a game-specific shader first, then Standard, then Unlit/Texture, and
                     // takes the first one found.
-                    Shader ultrakillShader = Shader.Find("ULTRAKILL/Master") ?? Shader.Find("Standard") ?? Shader.Find("Unlit/Texture");
-                    mat = new Material(ultrakillShader);
+                    Shader shader = Shader.Find("ULTRAKILL/Master") ?? Shader.Find("Standard") ?? Shader.Find("Unlit/Texture");
+                    mat = new Material(shader);
                 }
                 mat.mainTexture = tex;
                 mat.mainTextureScale = finalTextureScale;
