@@ -381,13 +381,13 @@ namespace CustomTexBlocks
                 images[i].enabled = false;
             }
 
-            var texts = newBtn.GetComponentsInChildren<Graphic>(true);
-            foreach (var txt in texts)
+            var graphics = newBtn.GetComponentsInChildren<Graphic>(true);
+            foreach (var graphic in graphics)
             {
-                if (txt is Text || txt is TMP_Text)
+                if (graphic is Text || graphic is TMP_Text)
                 {
                     // Hides each legacy or TMP text label so only the new "+" text shows.
-                    txt.gameObject.SetActive(false);
+                    graphic.gameObject.SetActive(false);
                 }
             }
 
